@@ -347,9 +347,9 @@ namespace ObneVex.Services
                                                             if (item.Quantity == 1)
                                                             {
                                                                 var productResult = await _productService.GetProductByIdAsync(item.ProductId);
-                                                                if (productResult.Success && productResult.Data != null)
+                                                                if (productResult.Success && productResult.Product != null)
                                                                 {
-                                                                    item.Quantity = productResult.Data.MOQ;
+                                                                    item.Quantity = productResult.Product.MOQ;
                                                                     decimal unitPrice = item.DiscountedPrice.HasValue && item.DiscountedPrice.Value > 0 ? item.DiscountedPrice.Value : item.Price;
                                                                     item.TotalPrice = unitPrice * item.Quantity;
                                                                 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using DorveLia_DataAccess.Repositories;
 using DorveLia_Models.DTOs;
-using DorveLia_Models.ResponseModels;
 using ObneVex.Interfaces;
 using DorveLia_DataAccess.ErrorLogging;
 
@@ -19,7 +18,7 @@ namespace ObneVex.Services
             _cfaMasterRepository = cfaMasterRepository;
             _errorLogger = errorLogger;
         }
-        public async Task<(bool success, string message, IEnumerable<CfaMasterResponseDto>? data)> GetAllCfaMastersAsync()
+        public async Task<(bool Success, string Message, IEnumerable<CfaMasterResponseDto>? CfaMasters)> GetAllCfaMastersAsync()
         {
             try
             {

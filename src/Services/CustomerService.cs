@@ -40,7 +40,7 @@ namespace ObneVex.Services
             _paymentService = paymentService;
         }
 
-        public async Task<(bool Success, string Message, CustomerResponseDto? Data)> CreateCustomerAsync(CreateCustomerDto dto, Guid? createdBySalesExecutiveId = null)
+        public async Task<(bool Success, string Message, CustomerResponseDto? Customer)> CreateCustomerAsync(CreateCustomerDto dto, Guid? createdBySalesExecutiveId = null)
         {
             try
             {
@@ -216,7 +216,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, CustomerResponseDto? Data)> UpdateCustomerAsync(UpdateCustomerDto dto)
+        public async Task<(bool Success, string Message, CustomerResponseDto? Customer)> UpdateCustomerAsync(UpdateCustomerDto dto)
         {
             try
             {
@@ -536,7 +536,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, CustomerResponseDto? Data)> UpdateCustomerDocumentsAsync(UpdateCustomerDocumentsDto dto)
+        public async Task<(bool Success, string Message, CustomerResponseDto? Customer)> UpdateCustomerDocumentsAsync(UpdateCustomerDocumentsDto dto)
         {
             try
             {
@@ -740,7 +740,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, CustomerResponseDto? Data)> UpdateCustomerDocumentsFormAsync(UpdateCustomerDocumentsFormDto dto)
+        public async Task<(bool Success, string Message, CustomerResponseDto? Customer)> UpdateCustomerDocumentsFormAsync(UpdateCustomerDocumentsFormDto dto)
         {
             try
             {
@@ -931,7 +931,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, CustomerResponseDto? Data)> GetCustomerByIdAsync(Guid userId)
+        public async Task<(bool Success, string Message, CustomerResponseDto? Customer)> GetCustomerByIdAsync(Guid userId)
         {
             try
             {
@@ -951,7 +951,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Data)> GetAllCustomersAsync()
+        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Customers)> GetAllCustomersAsync()
         {
             try
             {
@@ -966,7 +966,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Data)> GetActiveCustomersAsync()
+        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Customers)> GetActiveCustomersAsync()
         {
             try
             {
@@ -981,7 +981,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Data)> GetCustomersByRoleAsync(string userRole)
+        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Customers)> GetCustomersByRoleAsync(string userRole)
         {
             try
             {
@@ -1001,7 +1001,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Data)> GetCustomersByTypeAsync(string customerType)
+        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Customers)> GetCustomersByTypeAsync(string customerType)
         {
             try
             {
@@ -1116,7 +1116,7 @@ namespace ObneVex.Services
             return Convert.ToBase64String(bytes);
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<CustomerListDto>? Data)> GetCustomerListWithStatsAsync()
+        public async Task<(bool Success, string Message, IEnumerable<CustomerListDto>? Customers)> GetCustomerListWithStatsAsync()
         {
             try
             {
@@ -1141,7 +1141,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<CustomerListDto>? Data)> GetCustomerListByRoleWithStatsAsync(string userRole, Guid? salesExecutiveId = null)
+        public async Task<(bool Success, string Message, IEnumerable<CustomerListDto>? Customers)> GetCustomerListByRoleWithStatsAsync(string userRole, Guid? salesExecutiveId = null)
         {
             try
             {
@@ -1166,7 +1166,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<CustomerListDto>? Data)> GetCustomerListByTypeWithStatsAsync(string customerType)
+        public async Task<(bool Success, string Message, IEnumerable<CustomerListDto>? Customers)> GetCustomerListByTypeWithStatsAsync(string customerType)
         {
             try
             {
@@ -1180,7 +1180,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<CustomerListDto>? Data)> GetPendingApprovalsAsync(Guid? salesExecutiveId = null)
+        public async Task<(bool Success, string Message, IEnumerable<CustomerListDto>? Customers)> GetPendingApprovalsAsync(Guid? salesExecutiveId = null)
         {
             try
             {
@@ -1259,7 +1259,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, bool MobileNumberExists)> CheckMobileNumberExistsAsync(string mobileNumber)
+        public async Task<(bool Success, string Message, bool Exists)> CheckMobileNumberExistsAsync(string mobileNumber)
         {
             try
             {
@@ -1289,7 +1289,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Data)> GetDoctorsBySalesExecutiveAsync(Guid salesExecutiveId)
+        public async Task<(bool Success, string Message, IEnumerable<CustomerResponseDto>? Doctors)> GetDoctorsBySalesExecutiveAsync(Guid salesExecutiveId)
         {
             try
             {

@@ -45,7 +45,7 @@ public class DmlCmlUserService : IDmlCmlUserService
         return (true, "Users retrieved successfully", dtos);
     }
 
-    public async Task<(bool Success, string Message, List<string>? Data)> GetCitiesAsync()
+    public async Task<(bool Success, string Message, List<string>? Cities)> GetCitiesAsync()
     {
         var cities = await _dmlCmlUserRepository.GetCitiesAsync();
         return (true, "Cities retrieved successfully", cities.ToList());

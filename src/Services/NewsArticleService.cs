@@ -19,7 +19,7 @@ namespace ObneVex.Services
             _errorLogger = errorLogger;
         }
 
-        public async Task<(bool success, string message, NewsArticleResponseDto? article)> CreateArticleAsync(CreateNewsArticleDto dto)
+        public async Task<(bool Success, string Message, NewsArticleResponseDto? Article)> CreateArticleAsync(CreateNewsArticleDto dto)
         {
             try
             {
@@ -50,7 +50,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool success, string message, NewsArticleResponseDto? article)> UpdateArticleAsync(UpdateNewsArticleDto dto)
+        public async Task<(bool Success, string Message, NewsArticleResponseDto? Article)> UpdateArticleAsync(UpdateNewsArticleDto dto)
         {
             try
             {
@@ -97,7 +97,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool success, string message)> DeleteArticleAsync(Guid articleId)
+        public async Task<(bool Success, string Message)> DeleteArticleAsync(Guid articleId)
         {
             try
             {
@@ -119,7 +119,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool success, string message, NewsArticleResponseDto? article)> GetArticleByIdAsync(Guid articleId)
+        public async Task<(bool Success, string Message, NewsArticleResponseDto? Article)> GetArticleByIdAsync(Guid articleId)
         {
             try
             {
@@ -139,7 +139,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool success, string message, IEnumerable<NewsArticleResponseDto>? articles)> GetAllArticlesAsync()
+        public async Task<(bool Success, string Message, IEnumerable<NewsArticleResponseDto>? Articles)> GetAllArticlesAsync()
         {
             try
             {
@@ -154,7 +154,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool success, string message, IEnumerable<NewsArticleResponseDto>? articles)> GetPublishedArticlesAsync()
+        public async Task<(bool Success, string Message, IEnumerable<NewsArticleResponseDto>? Articles)> GetPublishedArticlesAsync()
         {
             try
             {

@@ -663,7 +663,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, PaginatedResultDto<OrderResponseDto> Result)> GetPaginatedOrdersAsync(Guid? salesExecutiveId = null, OrderFilterDto? filter = null)
+        public async Task<(bool Success, string Message, PaginatedResultDto<OrderResponseDto>? Orders)> GetPaginatedOrdersAsync(Guid? salesExecutiveId = null, OrderFilterDto? filter = null)
         {
             try
             {

@@ -22,7 +22,7 @@ namespace ObneVex.Services
             _errorLogger = errorLogger;
         }
 
-        public async Task<(bool Success, string Message, ProductResponseDto? Data)> CreateProductAsync(CreateProductDto dto)
+        public async Task<(bool Success, string Message, ProductResponseDto? Product)> CreateProductAsync(CreateProductDto dto)
         {
             try
             {
@@ -73,7 +73,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, ProductResponseDto? Data)> UpdateProductAsync(UpdateProductDto dto)
+        public async Task<(bool Success, string Message, ProductResponseDto? Product)> UpdateProductAsync(UpdateProductDto dto)
         {
             try
             {
@@ -202,7 +202,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, ProductResponseDto? Data)> GetProductByIdAsync(Guid productId)
+        public async Task<(bool Success, string Message, ProductResponseDto? Product)> GetProductByIdAsync(Guid productId)
         {
             try
             {
@@ -222,7 +222,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<ProductResponseDto>? Data)> GetAllProductsAsync()
+        public async Task<(bool Success, string Message, IEnumerable<ProductResponseDto>? Products)> GetAllProductsAsync()
         {
             try
             {
@@ -237,7 +237,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, IEnumerable<ProductResponseDto>? Data)> GetAllProductsWithInventoryAsync(Guid userId)
+        public async Task<(bool Success, string Message, IEnumerable<ProductResponseDto>? Products)> GetAllProductsWithInventoryAsync(Guid userId)
         {
             try
            {

@@ -3,7 +3,6 @@ using DorveLia_DataAccess.Repositories;
 using DorveLia_Models.DTOs;
 using DorveLia_Models.Entities;
 using ObneVex.Interfaces;
-using ObneVex.Models;
 
 namespace ObneVex.Services
 {
@@ -16,7 +15,7 @@ namespace ObneVex.Services
             _profileRepository = profileRepository;
         }
 
-        public async Task<(bool Success, string Message, ProfileResponseDto? Data)> GetUserProfileAsync(Guid userId)
+        public async Task<(bool Success, string Message, ProfileResponseDto? Profile)> GetUserProfileAsync(Guid userId)
         {
             try
             {
@@ -195,7 +194,7 @@ namespace ObneVex.Services
         }
 
         // Shipping Address Methods
-        public async Task<(bool Success, string Message, List<ShippingAddressDto>? Data)> GetShippingAddressesAsync(Guid userId)
+        public async Task<(bool Success, string Message, List<ShippingAddressDto>? Addresses)> GetShippingAddressesAsync(Guid userId)
         {
             try
             {
@@ -220,7 +219,7 @@ namespace ObneVex.Services
             }
         }
 
-        public async Task<(bool Success, string Message, ShippingAddressDto? Data)> AddShippingAddressAsync(Guid userId, AddShippingAddressDto dto)
+        public async Task<(bool Success, string Message, ShippingAddressDto? Address)> AddShippingAddressAsync(Guid userId, AddShippingAddressDto dto)
         {
             try
             {

@@ -31,7 +31,7 @@ namespace ObneVex.Services
         /// <summary>
         /// Creates a sales customer and auto-approves them without go-to-team request
         /// </summary>
-        public async Task<(bool Success, string Message, CustomerResponseDto? Data)> CreateSalesCustomerAsync(CreateSalesCustomerDto dto)
+        public async Task<(bool Success, string Message, CustomerResponseDto? Customer)> CreateSalesCustomerAsync(CreateSalesCustomerDto dto)
         {
             try
             {
@@ -97,7 +97,7 @@ namespace ObneVex.Services
         /// <summary>
         /// Delegates dashboard stats retrieval to SalesOrderService
         /// </summary>
-        public async Task<(bool Success, string Message, SalesDashboardDto? Data)> GetDashboardStatsAsync(Guid salesExecutiveId, OrderFilterDto? filter = null)
+        public async Task<(bool Success, string Message, SalesDashboardDto? Dashboard)> GetDashboardStatsAsync(Guid salesExecutiveId, OrderFilterDto? filter = null)
         {
             try
             {
@@ -113,7 +113,7 @@ namespace ObneVex.Services
         /// <summary>
         /// Delegates cities retrieval to SalesOrderService
         /// </summary>
-        public async Task<(bool Success, string Message, IEnumerable<string>? Data)> GetCitiesByStateAsync(Guid salesExecutiveId, string state)
+        public async Task<(bool Success, string Message, IEnumerable<string>? Cities)> GetCitiesByStateAsync(Guid salesExecutiveId, string state)
         {
             try
             {

@@ -1,0 +1,21 @@
+namespace DorveLia_Models.Entities;
+
+public class Product
+{
+    public Guid ProductId { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string? Subtitle { get; set; }
+    public string? Description { get; set; }
+    public string? PackSize { get; set; }
+    public string? ImageUrl { get; set; }
+    public int MOQ { get; set; }
+    public int? MaxOrderQty { get; set; }
+    public decimal Price { get; set; }
+    public decimal? DiscountPercentage { get; set; }
+    public decimal? DiscountedPrice { get; set; }
+    public string? DivisionCode { get; set; }
+    public string? ProductCode { get; set; }
+    public bool IsDeleted { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime? UpdatedAt { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace ObneVex.Helpers;
+
+public interface IPasswordHasher
+{
+    string HashPassword(string password);
+}
