@@ -1,1 +1,6 @@
-namespace DorveLia_DataAccess.ErrorLogging; public interface IErrorLogger { Task LogErrorAsync(Exception ex, string source, string? details = null, Guid? userId = null); }
+namespace DorveLia_DataAccess.ErrorLogging;
+
+public interface IErrorLogger
+{
+    Task LogErrorAsync(Exception exception, string source, string? details = null, Guid? userId = null);
+}

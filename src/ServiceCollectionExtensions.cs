@@ -1,0 +1,45 @@
+using DorveLia_DataAccess.Data;
+using DorveLia_DataAccess.ErrorLogging;
+using DorveLia_DataAccess.Repositories;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using ObneVex.Helpers;
+using ObneVex.Interfaces;
+using ObneVex.Services;
+
+namespace ObneVex;
+
+public static class ServiceCollectionExtensions
+{
+    /// <summary>
+    /// Registers the database context on PostgreSQL (ConnectionStrings:DefaultConnection), the
+    /// repositories and every service of the library, all scoped.
+    /// </summary>
+    public static IServiceCollection AddObneVexServices(this IServiceCollection services, IConfiguration configuration)
+    {
+        services.TryAddSingleton(configuration);
+        services.AddLogging();
+        services.AddHttpContextAccessor();
+        services.AddDbContext<ApplicationDbContext>(options =>
+            options.UseNpgsql(configuration.GetConnectionString("DefaultConnection")));
+
+        services.AddScoped<IErrorLogger, ErrorLogger>();
+        services.AddScoped<IPasswordHasher, PasswordHasher>();
+
+        services.AddScoped<IProductRepository, ProductRepository>();
+        services.AddScoped<IUserRepository, UserRepository>();
+        services.AddScoped<INewsArticleRepository, NewsArticleRepository>();
+        services.AddScoped<ICfaMasterRepository, CfaMasterRepository>();
+        services.AddScoped<IDmlCmlUserRepository, DmlCmlUserRepository>();
+
+        services.AddScoped<IEmailService, EmailService>();
+        services.AddScoped<IProductService, ProductService>();
+        services.AddScoped<INewsArticleService, NewsArticleService>();
+        services.AddScoped<ICfaMasterService, CfaMasterService>();
+        services.AddScoped<IDmlCmlUserService, DmlCmlUserService>();
+
+        return services;
+    }
+}
