@@ -33,12 +33,20 @@ public static class ServiceCollectionExtensions
         services.AddScoped<INewsArticleRepository, NewsArticleRepository>();
         services.AddScoped<ICfaMasterRepository, CfaMasterRepository>();
         services.AddScoped<IDmlCmlUserRepository, DmlCmlUserRepository>();
+        services.AddScoped<ICustomerRepository, CustomerRepository>();
+        services.AddScoped<IProfileRepository, ProfileRepository>();
+        services.AddScoped<IShippingAddressRepository, ShippingAddressRepository>();
+        services.AddScoped<IOrderRepository, OrderRepository>();
+        services.AddScoped<ITmInventoryRepository, TmInventoryRepository>();
 
         services.AddScoped<IEmailService, EmailService>();
         services.AddScoped<IProductService, ProductService>();
         services.AddScoped<INewsArticleService, NewsArticleService>();
         services.AddScoped<ICfaMasterService, CfaMasterService>();
         services.AddScoped<IDmlCmlUserService, DmlCmlUserService>();
+        services.AddScoped<IProfileService, ProfileService>();
+        services.AddScoped<ISalesOrderService, SalesOrderService>();
+        services.AddScoped<ISalesCustomerService, SalesCustomerService>();
 
         return services;
     }
