@@ -35,6 +35,8 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IDmlCmlUserRepository, DmlCmlUserRepository>();
 
         services.AddScoped<IEmailService, EmailService>();
+        services.AddScoped<IFtpService, FtpService>();
+        services.AddScoped<IFileService, FileService>();
         services.AddScoped<IProductService, ProductService>();
         services.AddScoped<INewsArticleService, NewsArticleService>();
         services.AddScoped<ICfaMasterService, CfaMasterService>();

@@ -30,7 +30,7 @@ public interface IFileService
     /// <summary>
     /// Get file URL/path (returns FTP URL)
     /// </summary>
-    string GetFileUrl(string filePath);
+    string? GetFileUrl(string? filePath);
     
     /// <summary>
     /// Get file as base64 string (downloads from FTP)
