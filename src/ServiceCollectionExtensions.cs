@@ -40,6 +40,8 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ITmInventoryRepository, TmInventoryRepository>();
 
         services.AddScoped<IEmailService, EmailService>();
+        services.AddScoped<IFtpService, FtpService>();
+        services.AddScoped<IFileService, FileService>();
         services.AddScoped<IProductService, ProductService>();
         services.AddScoped<INewsArticleService, NewsArticleService>();
         services.AddScoped<ICfaMasterService, CfaMasterService>();
