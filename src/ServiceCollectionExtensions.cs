@@ -35,6 +35,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IDmlCmlUserRepository, DmlCmlUserRepository>();
 
         services.AddScoped<IEmailService, EmailService>();
+        services.AddScoped<ISmsService, SmsService>();
         services.AddScoped<IProductService, ProductService>();
         services.AddScoped<INewsArticleService, NewsArticleService>();
         services.AddScoped<ICfaMasterService, CfaMasterService>();

@@ -20,3 +20,15 @@ psql_admin() { runuser -u postgres -- psql -qtAX "$@"; }
 [ "$(psql_admin -c "SELECT 1 FROM pg_database WHERE datname = 'obnevex'")" = 1 ] ||
     psql_admin -c "CREATE DATABASE obnevex OWNER obnevex"
 echo "PostgreSQL on 127.0.0.1:5432"
+
+# Gateways stand-in (stubs/Gateways): the SMS gateway and the payment gateway API on 127.0.0.1:5080.
+gateways_up() { (exec 3<>/dev/tcp/127.0.0.1/5080) 2>/dev/null; }
+if ! gateways_up; then
+    mkdir -p stubs/logs
+    dotnet build stubs/Gateways -nologo -v q >stubs/logs/gateways-build.log 2>&1 ||
+        { cat stubs/logs/gateways-build.log >&2; exit 1; }
+    setsid nohup dotnet run --no-build --project stubs/Gateways >stubs/logs/gateways.log 2>&1 </dev/null &
+    for _ in $(seq 60); do gateways_up && break; sleep 1; done
+    gateways_up || { echo "The gateways stand-in did not start: see stubs/logs/gateways.log" >&2; exit 1; }
+fi
+echo "Gateways stand-in (SMS, payment API) on 127.0.0.1:5080"
