@@ -42,6 +42,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IEmailService, EmailService>();
         services.AddScoped<IFtpService, FtpService>();
         services.AddScoped<IFileService, FileService>();
+        services.AddScoped<ISmsService, SmsService>();
         services.AddScoped<IProductService, ProductService>();
         services.AddScoped<INewsArticleService, NewsArticleService>();
         services.AddScoped<ICfaMasterService, CfaMasterService>();

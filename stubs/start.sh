@@ -45,3 +45,11 @@ echo "SMTP on 127.0.0.1:2525, mails in stubs/logs/smtp.log"
 # FTP: user obnevex/obnevex, writable, files in stubs/ftp-root.
 serve 2121 stubs/logs/ftp.log /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -w -d "$PWD/stubs/ftp-root" -u obnevex -P obnevex
 echo "FTP on 127.0.0.1:2121, files in stubs/ftp-root"
+
+# Gateways stand-in (stubs/Gateways): the SMS gateway and the payment gateway API, built first.
+if ! answers 5080; then
+    dotnet build stubs/Gateways -nologo -v q >stubs/logs/gateways-build.log 2>&1 ||
+        { cat stubs/logs/gateways-build.log >&2; exit 1; }
+fi
+serve 5080 stubs/logs/gateways.log dotnet run --no-build --project stubs/Gateways
+echo "Gateways stand-in (SMS, payment API) on 127.0.0.1:5080, messages in stubs/logs/gateways.log"
