@@ -48,6 +48,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ICfaMasterService, CfaMasterService>();
         services.AddScoped<IDmlCmlUserService, DmlCmlUserService>();
         services.AddScoped<IProfileService, ProfileService>();
+        services.AddScoped<ICustomerService, CustomerService>();
         services.AddScoped<ISalesOrderService, SalesOrderService>();
         services.AddScoped<ISalesCustomerService, SalesCustomerService>();
 

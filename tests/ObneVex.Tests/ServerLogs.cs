@@ -1,0 +1,55 @@
+namespace ObneVex.Tests;
+
+/// <summary>What the servers that stubs/start.sh runs have printed: the mails the SMTP server took, the SMS the gateway took.</summary>
+public static class ServerLogs
+{
+    private static readonly string Logs = FindLogs();
+
+    private static string FindLogs()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "start.sh"))) dir = dir.Parent;
+        return Path.Combine(dir?.FullName ?? ".", "stubs", "logs");
+    }
+
+    /// <summary>The headers of each mail whose text holds the marker, waiting a little for it to arrive.</summary>
+    public static List<Dictionary<string, string>> Mails(string marker, int atLeast = 1)
+    {
+        var mails = Wait(() => Read("smtp.log").Split("---------- MESSAGE FOLLOWS ----------")
+            .Where(m => m.Contains(marker))
+            .Select(m => m.Split("\n\n")[0].Split('\n')
+                .Select(l => l.Split(": ", 2)).Where(kv => kv.Length == 2)
+                .GroupBy(kv => kv[0].Trim()).ToDictionary(g => g.Key, g => g.First()[1].Trim()))
+            .ToList(), atLeast);
+        return mails;
+    }
+
+    /// <summary>The lines of the SMS that went to this mobile number.</summary>
+    public static List<string> Sms(string mobileNumber, int atLeast = 1)
+    {
+        return Wait(() => Read("gateways.log").Split('\n').Where(l => l.StartsWith($"SMS to {mobileNumber}:")).ToList(), atLeast);
+    }
+
+    public static string[] Addresses(this Dictionary<string, string> mail, string header)
+    {
+        return mail.TryGetValue(header, out var value) ? value.Split(',').Select(a => a.Trim()).ToArray() : Array.Empty<string>();
+    }
+
+    private static string Read(string file)
+    {
+        var path = Path.Combine(Logs, file);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    private static List<T> Wait<T>(Func<List<T>> read, int atLeast)
+    {
+        var found = read();
+        for (var i = 0; i < 50 && found.Count < atLeast; i++)
+        {
+            Thread.Sleep(100);
+            found = read();
+        }
+        return found;
+    }
+}
