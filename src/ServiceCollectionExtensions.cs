@@ -33,12 +33,17 @@ public static class ServiceCollectionExtensions
         services.AddScoped<INewsArticleRepository, NewsArticleRepository>();
         services.AddScoped<ICfaMasterRepository, CfaMasterRepository>();
         services.AddScoped<IDmlCmlUserRepository, DmlCmlUserRepository>();
+        services.AddScoped<ICartRepository, CartRepository>();
 
         services.AddScoped<IEmailService, EmailService>();
         services.AddScoped<IProductService, ProductService>();
         services.AddScoped<INewsArticleService, NewsArticleService>();
         services.AddScoped<ICfaMasterService, CfaMasterService>();
         services.AddScoped<IDmlCmlUserService, DmlCmlUserService>();
+        services.AddScoped<ICartService, CartService>();
+        services.AddScoped<IStateService, StateService>();
+        services.AddScoped<ISystemUserService, SystemUserService>();
+        services.AddScoped<IJwtTokenService, JwtTokenService>();
 
         return services;
     }

@@ -23,6 +23,7 @@ public class ApplicationDbContext : DbContext
     public DbSet<CfaMaster> CfaMasters => Set<CfaMaster>();
     public DbSet<DmlCmlUser> DmlCmlUsers => Set<DmlCmlUser>();
     public DbSet<ErrorLog> ErrorLogs => Set<ErrorLog>();
+    public DbSet<State> States => Set<State>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
@@ -48,6 +49,7 @@ public class ApplicationDbContext : DbContext
         modelBuilder.Entity<Cart>().HasKey(c => c.CartId);
         modelBuilder.Entity<NewsArticle>().HasKey(a => a.ArticleId);
         modelBuilder.Entity<CfaMaster>().HasKey(c => c.CfaId);
+        modelBuilder.Entity<State>().HasKey(s => s.StateId);
     }
 
     // timestamp with time zone holds UTC only: a DateTime of unspecified kind is taken as UTC.

@@ -6,4 +6,8 @@ public interface ICartRepository
 {
     Task<IEnumerable<Cart>> GetCartItemsByUserIdAsync(Guid userId);
     Task ClearCartAsync(Guid userId);
+    Task<Cart?> GetByIdAsync(Guid cartId);
+    Task AddAsync(Cart cart);
+    Task RemoveAsync(Cart cart);
+    Task SaveChangesAsync();
 }
