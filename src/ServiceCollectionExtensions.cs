@@ -38,6 +38,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IShippingAddressRepository, ShippingAddressRepository>();
         services.AddScoped<IOrderRepository, OrderRepository>();
         services.AddScoped<ITmInventoryRepository, TmInventoryRepository>();
+        services.AddScoped<ICartRepository, CartRepository>();
 
         services.AddScoped<IEmailService, EmailService>();
         services.AddScoped<IFtpService, FtpService>();
@@ -51,6 +52,12 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ICustomerService, CustomerService>();
         services.AddScoped<ISalesOrderService, SalesOrderService>();
         services.AddScoped<ISalesCustomerService, SalesCustomerService>();
+        services.AddScoped<IOrderService, OrderService>();
+        services.AddScoped<ICcAvenuePaymentService, CcAvenuePaymentService>();
+        services.AddScoped<ICartService, CartService>();
+        services.AddScoped<IStateService, StateService>();
+        services.AddScoped<ISystemUserService, SystemUserService>();
+        services.AddScoped<IJwtTokenService, JwtTokenService>();
 
         return services;
     }
