@@ -179,7 +179,7 @@ namespace ObneVex.Services
                         Street = shippingStreet,
                         City = shippingCity,
                         State = shippingState,
-                        StateCode = dto.ShippingStateCode,
+                        StateCode = user.ShippingStateCode,
                         Pincode = shippingPincode,
                         GstNumber = dto.GstNumber,
                         IsDefault = true,

@@ -17,7 +17,7 @@ public static class ServerLogs
     {
         var mails = Wait(() => Read("smtp.log").Split("---------- MESSAGE FOLLOWS ----------")
             .Where(m => m.Contains(marker))
-            .Select(m => m.Split("\n\n")[0].Split('\n')
+            .Select(m => m.Split("\n\n")[0].Replace("\n ", " ").Replace("\n\t", " ").Split('\n')
                 .Select(l => l.Split(": ", 2)).Where(kv => kv.Length == 2)
                 .GroupBy(kv => kv[0].Trim()).ToDictionary(g => g.Key, g => g.First()[1].Trim()))
             .ToList(), atLeast);
