@@ -503,7 +503,7 @@ namespace ObneVex.Services
                 // If the response is encrypted, attempt to decrypt it
                 try
                 {
-                    string decrypted = CcAvenueCrypto.Decrypt(responseText.Trim(), _workingKey);
+                    string decrypted = CcAvenueCrypto.Decrypt(responseText.Trim().Split('&').First(p => p.StartsWith("enc_response=")).Replace("enc_response=", ""), _workingKey);
                     return (true, decrypted, "Status retrieved successfully");
                 }
                 catch
@@ -533,7 +533,7 @@ namespace ObneVex.Services
 
                 try
                 {
-                    string decrypted = CcAvenueCrypto.Decrypt(responseText.Trim(), _workingKey);
+                    string decrypted = CcAvenueCrypto.Decrypt(responseText.Trim().Split('&').First(p => p.StartsWith("enc_response=")).Replace("enc_response=", ""), _workingKey);
                     return (true, decrypted, "Details retrieved successfully");
                 }
                 catch
