@@ -116,7 +116,7 @@ namespace ObneVex.Services
                         OutstandingPayment = outstandingPayments.TryGetValue(doctor.UserId, out var amount) ? amount : 0m,
                         AllDocumentsAreUploadedOrNot = allDocumentsAreUploadedOrNot,
                         CustomerCode = doctor.CustomerCode,
-                        IsDrugLicenceExpire = (doctor.CustomerCode == "Doctor" ? false : doctor.LicenseValidDate != null && doctor.LicenseValidDate < DateTime.UtcNow),
+                        IsDrugLicenceExpire = (doctor.CustomerType == "Doctor" ? false : doctor.LicenseValidDate != null && doctor.LicenseValidDate < DateTime.UtcNow),
                         DefaultShippingAddress = defaultAddress == null ? null : new ShippingAddressDto
                         {
                             AddressId = defaultAddress.AddressId,
