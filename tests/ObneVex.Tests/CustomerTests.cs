@@ -216,7 +216,7 @@ public class CustomerTests
         Assert.Equal("Customer not found or already processed", (await customers.ApproveCustomerAsync(new ApproveCustomerDto { UserId = doctor.UserId }, executive.UserId)).Message);
 
         // The customer's address is also the executive's RM address: it is mailed once, in To.
-        var mail = Assert.Single(ServerLogs.Mails("Account Approved").Where(m => m.Addresses("To").Contains(executive.RmEmailId)));
+        var mail = Assert.Single(ServerLogs.Mails("Account Approved"), m => m.Addresses("To").Contains(executive.RmEmailId));
         Assert.Equal(
             new[] { "orders@obnevex.example", $"tm.{tag}@corp.example", $"zm.{tag}@corp.example", $"mkt.{tag}@corp.example" }.Order(),
             mail.Addresses("Cc").Order());
