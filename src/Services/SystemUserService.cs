@@ -1,5 +1,6 @@
 using DorveLia_DataAccess.Data;
 using DorveLia_DataAccess.ErrorLogging;
+using DorveLia_DataAccess.Repositories;
 using DorveLia_Models.Common;
 using DorveLia_Models.DTOs;
 using DorveLia_Models.Entities;
@@ -12,15 +13,18 @@ namespace ObneVex.Services
     public class SystemUserService : ISystemUserService
     {
         private readonly ApplicationDbContext _context;
+        private readonly ICustomerRepository _customerRepository;
         private readonly IPasswordHasher _passwordHasher;
         private readonly IErrorLogger _errorLogger;
 
         public SystemUserService(
             ApplicationDbContext context,
+            ICustomerRepository customerRepository,
             IPasswordHasher passwordHasher,
             IErrorLogger errorLogger)
         {
             _context = context;
+            _customerRepository = customerRepository;
             _passwordHasher = passwordHasher;
             _errorLogger = errorLogger;
         }
@@ -83,12 +87,12 @@ namespace ObneVex.Services
                     return (false, "Invalid role for a system user", null);
                 }
 
-                if (await MobileNumberExistsAsync(dto.MobileNumber, null))
+                if (await _customerRepository.MobileNumberExistsAsync(dto.MobileNumber))
                 {
                     return (false, "Mobile number already exists", null);
                 }
 
-                if (await EmailExistsAsync(dto.Email, null))
+                if (await _customerRepository.EmailExistsAsync(dto.Email))
                 {
                     return (false, "Email already exists", null);
                 }
@@ -133,12 +137,12 @@ namespace ObneVex.Services
                     return (false, "Invalid role for a system user", null);
                 }
 
-                if (!string.IsNullOrWhiteSpace(dto.MobileNumber) && await MobileNumberExistsAsync(dto.MobileNumber, user.UserId))
+                if (!string.IsNullOrWhiteSpace(dto.MobileNumber) && await _customerRepository.MobileNumberExistsAsync(dto.MobileNumber, user.UserId))
                 {
                     return (false, "Mobile number already exists", null);
                 }
 
-                if (!string.IsNullOrWhiteSpace(dto.Email) && await EmailExistsAsync(dto.Email, user.UserId))
+                if (!string.IsNullOrWhiteSpace(dto.Email) && await _customerRepository.EmailExistsAsync(dto.Email, user.UserId))
                 {
                     return (false, "Email already exists", null);
                 }
@@ -255,7 +259,7 @@ namespace ObneVex.Services
         {
             try
             {
-                var exists = await MobileNumberExistsAsync(mobileNumber, excludeUserId);
+                var exists = await _customerRepository.MobileNumberExistsAsync(mobileNumber, excludeUserId);
                 return (true, exists ? "Mobile number already exists" : "Mobile number is available", exists);
             }
             catch (Exception ex)
@@ -269,7 +273,7 @@ namespace ObneVex.Services
         {
             try
             {
-                var exists = await EmailExistsAsync(email, excludeUserId);
+                var exists = await _customerRepository.EmailExistsAsync(email, excludeUserId);
                 return (true, exists ? "Email already exists" : "Email is available", exists);
             }
             catch (Exception ex)
@@ -283,18 +287,6 @@ namespace ObneVex.Services
         private IQueryable<User> SystemUsers()
         {
             return _context.Users.Where(u => !u.IsDeleted && !UserRoles.AllowedRoles.Contains(u.UserRole));
-        }
-
-        // Mobile numbers and emails are unique among all users, customers included.
-        private Task<bool> MobileNumberExistsAsync(string mobileNumber, Guid? excludeUserId)
-        {
-            return _context.Users.AnyAsync(u => u.MobileNumber == mobileNumber && u.UserId != excludeUserId);
-        }
-
-        private Task<bool> EmailExistsAsync(string email, Guid? excludeUserId)
-        {
-            var normalizedEmail = email.ToLower();
-            return _context.Users.AnyAsync(u => u.Email.ToLower() == normalizedEmail && u.UserId != excludeUserId);
         }
 
         private SystemUserResponseDto MapToResponseDto(User user)

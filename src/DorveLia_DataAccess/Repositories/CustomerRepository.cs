@@ -149,9 +149,9 @@ public class CustomerRepository : ICustomerRepository
         return await _context.Users.AnyAsync(u => !u.IsDeleted && u.Email.ToLower() == email.ToLower() && u.UserId != excludeUserId);
     }
 
-    public async Task<bool> MobileNumberExistsAsync(string mobileNumber)
+    public async Task<bool> MobileNumberExistsAsync(string mobileNumber, Guid? excludeUserId = null)
     {
-        return await _context.Users.AnyAsync(u => !u.IsDeleted && u.MobileNumber == mobileNumber);
+        return await _context.Users.AnyAsync(u => !u.IsDeleted && u.MobileNumber == mobileNumber && u.UserId != excludeUserId);
     }
 
     public async Task AddAsync(User user)

@@ -19,7 +19,7 @@ public interface ICustomerRepository
     Task<List<CustomerListDto>> GetPendingApprovalsAsync(Guid? salesExecutiveId = null);
     Task<PaginatedResultDto<CustomerListDto>> GetPaginatedCustomersAsync(CustomerFilterDto filter);
     Task<bool> EmailExistsAsync(string email, Guid? excludeUserId = null);
-    Task<bool> MobileNumberExistsAsync(string mobileNumber);
+    Task<bool> MobileNumberExistsAsync(string mobileNumber, Guid? excludeUserId = null);
     Task AddAsync(User user);
     Task UpdateAsync(User user);
     Task SoftDeleteAsync(Guid userId);
