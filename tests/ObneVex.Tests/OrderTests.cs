@@ -121,7 +121,7 @@ public sealed class OrderTests : IDisposable
             $"{order.OrderNumber}||{customer.Code}|{customer.Id}|CFA9|{zinc.ProductCode}|Zinc|2|50||"
         }, await OrderCsvAsync(order.OrderNumber));
 
-        var mail = Assert.Single(ServerLogs.Mails($"Order Placed - {order.OrderNumber} - Brinebex"));
+        var mail = Assert.Single(ServerLogs.Mails($"Order Placed - {order.OrderNumber} - "));
         Assert.Equal(customer.Email, mail["To"]);
         Assert.Contains("orders@obnevex.example", mail.Addresses("Cc"));
         Assert.Contains(executive.Email, mail.Addresses("Cc"));

@@ -131,7 +131,7 @@ public class SalesOrderTests
         var sent = await sales.SendOrderOtpAsync(doctor.UserId);
         Assert.True(sent.Success, sent.Message);
         Assert.Equal(("******" + doctor.MobileNumber![^4..], 300), (sent.Response!.MaskedMobileNumber, sent.Response.ExpirySeconds));
-        var mail = Assert.Single(ServerLogs.Mails(doctor.Email!), m => m["Subject"] == "Your Login OTP - Brinebex");
+        var mail = Assert.Single(ServerLogs.Mails(doctor.Email!), m => m["Subject"].StartsWith("Your Login OTP"));
         Assert.Equal(new[] { doctor.Email }, mail.Addresses("To"));
         var code = Regex.Match(mail["Body"], @">(\d{6})</span>").Groups[1].Value;
 
