@@ -16,18 +16,18 @@ public class CustomerRepository : ICustomerRepository
         _context = context;
     }
 
-    /// <summary>Users that hold a customer role and are not deleted, with their executive and addresses.</summary>
-    private IQueryable<User> Customers => _context.Users
+    /// <summary>Users with their executive and addresses.</summary>
+    private IQueryable<User> UsersWithDetails => _context.Users
         .Include(u => u.CreatedBySalesExecutive)
-        .Include(u => u.ShippingAddresses)
+        .Include(u => u.ShippingAddresses);
+
+    /// <summary>Users that hold a customer role and are not deleted, with their executive and addresses.</summary>
+    private IQueryable<User> Customers => UsersWithDetails
         .Where(u => !u.IsDeleted && UserRoles.AllowedRoles.Contains(u.UserRole));
 
     public async Task<User?> GetByIdAsync(Guid userId)
     {
-        return await _context.Users
-            .Include(u => u.CreatedBySalesExecutive)
-            .Include(u => u.ShippingAddresses)
-            .FirstOrDefaultAsync(u => u.UserId == userId && !u.IsDeleted);
+        return await UsersWithDetails.FirstOrDefaultAsync(u => u.UserId == userId && !u.IsDeleted);
     }
 
     public Task<User?> GetUserByIdAsync(Guid userId) => GetByIdAsync(userId);
@@ -139,7 +139,7 @@ public class CustomerRepository : ICustomerRepository
                 .Where(o => o.UserId == u.UserId && !o.IsDeleted && o.ApprovalStatus != "Rejected")
                 .Sum(o => o.TotalAmount),
             PendingPayment = _context.Orders
-                .Where(o => o.UserId == u.UserId && !o.IsDeleted && o.PaymentStatus == "Pending" && o.ApprovalStatus != "Rejected")
+                .Where(o => o.UserId == u.UserId && !o.IsDeleted).Where(OrderRepository.Unpaid)
                 .Sum(o => o.PendingAmount)
         });
     }

@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using DorveLia_DataAccess.Data;
 using DorveLia_Models.DTOs;
 using DorveLia_Models.Entities;
@@ -26,7 +27,9 @@ public class OrderRepository : IOrderRepository
         return salesExecutiveId.HasValue ? query.Where(o => o.User!.CreatedBySalesExecutiveId == salesExecutiveId) : query;
     }
 
-    private static bool IsUnpaid(Order o) => o.PaymentStatus == "Pending" && o.ApprovalStatus != "Rejected";
+    /// <summary>Orders still to be paid: payment pending and not rejected.</summary>
+    internal static readonly Expression<Func<Order, bool>> Unpaid = o => o.PaymentStatus == "Pending" && o.ApprovalStatus != "Rejected";
+    private static readonly Func<Order, bool> IsUnpaid = Unpaid.Compile();
 
     /// <summary>The filters of OrderFilterDto; state and city are the customer's billing ones, the dates the order date's.</summary>
     private static IQueryable<Order> Filter(IQueryable<Order> query, OrderFilterDto? filter)
@@ -102,7 +105,7 @@ public class OrderRepository : IOrderRepository
 
         var orders = await filtered.OrderByDescending(o => o.OrderDate)
             .Skip((pageNumber - 1) * pageSize).Take(pageSize).ToListAsync();
-        var unpaid = filtered.Where(o => o.PaymentStatus == "Pending" && o.ApprovalStatus != "Rejected");
+        var unpaid = filtered.Where(Unpaid);
         return (orders,
             await filtered.CountAsync(),
             await all.CountAsync(),
@@ -191,8 +194,7 @@ public class OrderRepository : IOrderRepository
 
     public async Task<Dictionary<Guid, decimal>> GetDoctorsOutstandingPaymentsAsync(List<Guid> doctorIds)
     {
-        return await Orders
-            .Where(o => doctorIds.Contains(o.UserId) && o.PaymentStatus == "Pending" && o.ApprovalStatus != "Rejected")
+        return await Orders.Where(o => doctorIds.Contains(o.UserId)).Where(Unpaid)
             .GroupBy(o => o.UserId)
             .ToDictionaryAsync(g => g.Key, g => g.Sum(o => o.PendingAmount));
     }
@@ -208,8 +210,7 @@ public class OrderRepository : IOrderRepository
 
     public async Task<bool> HasPendingPaymentsAsync(Guid userId, Guid excludeOrderId)
     {
-        return await Orders.AnyAsync(o => o.UserId == userId && o.OrderId != excludeOrderId
-            && o.PaymentStatus == "Pending" && o.ApprovalStatus != "Rejected");
+        return await Orders.Where(o => o.UserId == userId && o.OrderId != excludeOrderId).AnyAsync(Unpaid);
     }
 
     public async Task AddAsync(Order order)
