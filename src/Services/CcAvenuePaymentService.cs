@@ -24,6 +24,7 @@ namespace ObneVex.Services
         private readonly ApplicationDbContext _context;
         private readonly IConfiguration _configuration;
         private readonly IHttpContextAccessor _httpContextAccessor;
+        private static readonly HttpClient SharedHttpClient = new HttpClient();
         private readonly HttpClient _httpClient;
 
         private readonly string _merchantId;
@@ -52,7 +53,7 @@ namespace ObneVex.Services
             _context = context;
             _configuration = configuration;
             _httpContextAccessor = httpContextAccessor;
-            _httpClient = new HttpClient();
+            _httpClient = SharedHttpClient;
             _emailService = emailService;
             _productService = productService;
             _orderRepository = orderRepository;
@@ -143,26 +144,26 @@ namespace ObneVex.Services
             StringBuilder sb = new StringBuilder();
             sb.Append($"merchant_id={_merchantId}&");
             sb.Append($"order_id={orderId}&");
-            sb.Append($"amount={amount:F2}&");
+            sb.Append($"amount={amount.ToString("F2", CultureInfo.InvariantCulture)}&");
             sb.Append($"currency=INR&");
             sb.Append($"redirect_url={_redirectUrl}&");
             sb.Append($"cancel_url={_cancelUrl}&");
             sb.Append($"language=EN&");
-            sb.Append($"billing_name={user.FullName ?? "Customer"}&");
-            sb.Append($"billing_address={user.BillingStreet ?? "N/A"}&");
-            sb.Append($"billing_city={user.BillingCity ?? "N/A"}&");
-            sb.Append($"billing_state={user.BillingState ?? "N/A"}&");
-            sb.Append($"billing_zip={user.BillingPincode ?? "N/A"}&");
+            sb.Append($"billing_name={WebUtility.UrlEncode(user.FullName ?? "Customer")}&");
+            sb.Append($"billing_address={WebUtility.UrlEncode(user.BillingStreet ?? "N/A")}&");
+            sb.Append($"billing_city={WebUtility.UrlEncode(user.BillingCity ?? "N/A")}&");
+            sb.Append($"billing_state={WebUtility.UrlEncode(user.BillingState ?? "N/A")}&");
+            sb.Append($"billing_zip={WebUtility.UrlEncode(user.BillingPincode ?? "N/A")}&");
             sb.Append($"billing_country=India&");
-            sb.Append($"billing_tel={user.MobileNumber ?? "0000000000"}&");
-            sb.Append($"billing_email={user.Email ?? "customer@example.com"}&");
-            sb.Append($"delivery_name={user.FullName ?? "Customer"}&");
-            sb.Append($"delivery_address={user.ShippingStreet ?? "N/A"}&");
-            sb.Append($"delivery_city={user.ShippingCity ?? "N/A"}&");
-            sb.Append($"delivery_state={user.ShippingState ?? "N/A"}&");
-            sb.Append($"delivery_zip={user.ShippingPincode ?? "N/A"}&");
+            sb.Append($"billing_tel={WebUtility.UrlEncode(user.MobileNumber ?? "0000000000")}&");
+            sb.Append($"billing_email={WebUtility.UrlEncode(user.Email ?? "customer@example.com")}&");
+            sb.Append($"delivery_name={WebUtility.UrlEncode(user.FullName ?? "Customer")}&");
+            sb.Append($"delivery_address={WebUtility.UrlEncode(user.ShippingStreet ?? "N/A")}&");
+            sb.Append($"delivery_city={WebUtility.UrlEncode(user.ShippingCity ?? "N/A")}&");
+            sb.Append($"delivery_state={WebUtility.UrlEncode(user.ShippingState ?? "N/A")}&");
+            sb.Append($"delivery_zip={WebUtility.UrlEncode(user.ShippingPincode ?? "N/A")}&");
             sb.Append($"delivery_country=India&");
-            sb.Append($"delivery_tel={user.MobileNumber ?? "0000000000"}&");
+            sb.Append($"delivery_tel={WebUtility.UrlEncode(user.MobileNumber ?? "0000000000")}&");
             sb.Append($"merchant_param1={userId}");
 
             string encRequest = CcAvenueCrypto.Encrypt(sb.ToString(), _workingKey);
@@ -217,6 +218,12 @@ namespace ObneVex.Services
                     return (false, "Transaction record not found.", null, null, null);
                 }
 
+                // A response already taken is not taken again: it would pay the orders approved since
+                if (transaction.PaymentStatus == "Completed")
+                {
+                    return (true, "Payment already processed.", transaction, null, null);
+                }
+
                 transaction.CcAvenueTrackingId = trackingId;
                 transaction.CcAvenueBankRefNo = bankRefNo;
                 transaction.ResponseDump = decryptedResponse;
@@ -255,6 +262,7 @@ namespace ObneVex.Services
                         var pendingTotal = pendingOrders.Sum(o => o.PendingAmount);
                         if (!amountParsed || paidAmount < pendingTotal)
                         {
+                            transaction.PaymentStatus = "Failed";
                             await _context.SaveChangesAsync();
                             return (false, "Paid amount does not cover the pending orders.", transaction, null, orderNumbers);
                         }
@@ -557,7 +565,7 @@ namespace ObneVex.Services
         {
             try
             {
-                string clearRequest = $"merchant_id={_merchantId}&order_id={orderId}&tracking_id={trackingId}&amount={amount}&currency=INR&refund_reason={System.Net.WebUtility.UrlEncode(reason)}";
+                string clearRequest = $"merchant_id={_merchantId}&order_id={orderId}&tracking_id={trackingId}&amount={amount.ToString(CultureInfo.InvariantCulture)}&currency=INR&refund_reason={System.Net.WebUtility.UrlEncode(reason)}";
                 string encRequest = CcAvenueCrypto.Encrypt(clearRequest, _workingKey);
 
                 var postData = new FormUrlEncodedContent(new[]

@@ -226,6 +226,9 @@ namespace ObneVex.Services
                     return (false, "Customer not found or not allowed role", null);
                 }
 
+                // Files that a new one replaces are deleted once the record no longer refers to them
+                var replacedFiles = new List<string>();
+
                 // Validate role if provided
                 if (!string.IsNullOrEmpty(dto.UserRole) && !UserRoles.IsAllowedRole(dto.UserRole))
                 {
@@ -320,7 +323,7 @@ namespace ObneVex.Services
                     {
                         // Replace existing file
                         if (!string.IsNullOrEmpty(existingUser.DoctorRegistrationCertificatePath))
-                            await _fileService.DeleteFileAsync(existingUser.DoctorRegistrationCertificatePath);
+                            replacedFiles.Add(existingUser.DoctorRegistrationCertificatePath);
                         
                         existingUser.DoctorRegistrationCertificatePath = await _fileService.SaveFileAsync(
                             dto.DoctorRegistrationCertificate.FileData, 
@@ -340,7 +343,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.DrugLicenseFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.DrugLicenseFilePath);
+                            replacedFiles.Add(existingUser.DrugLicenseFilePath);
 
                         existingUser.DrugLicenseFilePath = await _fileService.SaveFileAsync(
                             dto.DrugLicenseFile.FileData, 
@@ -360,7 +363,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.GstCertificateFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.GstCertificateFilePath);
+                            replacedFiles.Add(existingUser.GstCertificateFilePath);
 
                         existingUser.GstCertificateFilePath = await _fileService.SaveFileAsync(
                             dto.GstCertificateFile.FileData, 
@@ -380,7 +383,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.SignedAgreementFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.SignedAgreementFilePath);
+                            replacedFiles.Add(existingUser.SignedAgreementFilePath);
 
                         existingUser.SignedAgreementFilePath = await _fileService.SaveFileAsync(
                             dto.SignedAgreementFile.FileData, 
@@ -400,7 +403,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.CancelledChequeFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.CancelledChequeFilePath);
+                            replacedFiles.Add(existingUser.CancelledChequeFilePath);
 
                         existingUser.CancelledChequeFilePath = await _fileService.SaveFileAsync(
                             dto.CancelledChequeFile.FileData, 
@@ -421,7 +424,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.RegistrationApplicationFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.RegistrationApplicationFilePath);
+                            replacedFiles.Add(existingUser.RegistrationApplicationFilePath);
                         
                         existingUser.RegistrationApplicationFilePath = await _fileService.SaveFileAsync(
                             dto.RegistrationApplicationFile.FileData, 
@@ -441,7 +444,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.AddressProofFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.AddressProofFilePath);
+                            replacedFiles.Add(existingUser.AddressProofFilePath);
 
                         existingUser.AddressProofFilePath = await _fileService.SaveFileAsync(
                             dto.AddressProofFile.FileData, 
@@ -461,7 +464,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.DoctorDeclarationFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.DoctorDeclarationFilePath);
+                            replacedFiles.Add(existingUser.DoctorDeclarationFilePath);
 
                         existingUser.DoctorDeclarationFilePath = await _fileService.SaveFileAsync(
                             dto.DoctorDeclarationFile.FileData, 
@@ -481,7 +484,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.HospitalRegistrationCertificatePath))
-                            await _fileService.DeleteFileAsync(existingUser.HospitalRegistrationCertificatePath);
+                            replacedFiles.Add(existingUser.HospitalRegistrationCertificatePath);
 
                         existingUser.HospitalRegistrationCertificatePath = await _fileService.SaveFileAsync(
                             dto.HospitalRegistrationCertificate.FileData, 
@@ -525,6 +528,8 @@ namespace ObneVex.Services
 
                 await _customerRepository.UpdateAsync(existingUser);
                 await _customerRepository.SaveChangesAsync();
+                foreach (var replacedFile in replacedFiles)
+                    await _fileService.DeleteFileAsync(replacedFile);
 
                 var response = MapToResponseDto(existingUser);
                 return (true, "Customer updated successfully", response);
@@ -544,6 +549,9 @@ namespace ObneVex.Services
                 if (existingUser == null)
                     return (false, "Customer not found", null);
 
+                // Files that a new one replaces are deleted once the record no longer refers to them
+                var replacedFiles = new List<string>();
+
                 // Update Files — supports full replace, partial update, or delete
                 if (dto.DoctorRegistrationCertificate != null)
                 {
@@ -556,7 +564,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.DoctorRegistrationCertificatePath))
-                            await _fileService.DeleteFileAsync(existingUser.DoctorRegistrationCertificatePath);
+                            replacedFiles.Add(existingUser.DoctorRegistrationCertificatePath);
                         existingUser.DoctorRegistrationCertificatePath = await _fileService.SaveFileAsync(
                             dto.DoctorRegistrationCertificate.FileData, 
                             dto.DoctorRegistrationCertificate.FileName ?? "doc_cert.pdf", 
@@ -575,7 +583,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.DrugLicenseFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.DrugLicenseFilePath);
+                            replacedFiles.Add(existingUser.DrugLicenseFilePath);
 
                         existingUser.DrugLicenseFilePath = await _fileService.SaveFileAsync(
                             dto.DrugLicenseFile.FileData, 
@@ -595,7 +603,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.GstCertificateFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.GstCertificateFilePath);
+                            replacedFiles.Add(existingUser.GstCertificateFilePath);
 
                         existingUser.GstCertificateFilePath = await _fileService.SaveFileAsync(
                             dto.GstCertificateFile.FileData, 
@@ -615,7 +623,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.SignedAgreementFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.SignedAgreementFilePath);
+                            replacedFiles.Add(existingUser.SignedAgreementFilePath);
 
                         existingUser.SignedAgreementFilePath = await _fileService.SaveFileAsync(
                             dto.SignedAgreementFile.FileData, 
@@ -635,7 +643,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.CancelledChequeFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.CancelledChequeFilePath);
+                            replacedFiles.Add(existingUser.CancelledChequeFilePath);
 
                         existingUser.CancelledChequeFilePath = await _fileService.SaveFileAsync(
                             dto.CancelledChequeFile.FileData, 
@@ -656,7 +664,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.RegistrationApplicationFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.RegistrationApplicationFilePath);
+                            replacedFiles.Add(existingUser.RegistrationApplicationFilePath);
                         
                         existingUser.RegistrationApplicationFilePath = await _fileService.SaveFileAsync(
                             dto.RegistrationApplicationFile.FileData, 
@@ -676,7 +684,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.AddressProofFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.AddressProofFilePath);
+                            replacedFiles.Add(existingUser.AddressProofFilePath);
 
                         existingUser.AddressProofFilePath = await _fileService.SaveFileAsync(
                             dto.AddressProofFile.FileData, 
@@ -696,7 +704,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.DoctorDeclarationFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.DoctorDeclarationFilePath);
+                            replacedFiles.Add(existingUser.DoctorDeclarationFilePath);
 
                         existingUser.DoctorDeclarationFilePath = await _fileService.SaveFileAsync(
                             dto.DoctorDeclarationFile.FileData, 
@@ -716,7 +724,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.HospitalRegistrationCertificatePath))
-                            await _fileService.DeleteFileAsync(existingUser.HospitalRegistrationCertificatePath);
+                            replacedFiles.Add(existingUser.HospitalRegistrationCertificatePath);
 
                         existingUser.HospitalRegistrationCertificatePath = await _fileService.SaveFileAsync(
                             dto.HospitalRegistrationCertificateFile.FileData, 
@@ -729,6 +737,8 @@ namespace ObneVex.Services
 
                 await _customerRepository.UpdateAsync(existingUser);
                 await _customerRepository.SaveChangesAsync();
+                foreach (var replacedFile in replacedFiles)
+                    await _fileService.DeleteFileAsync(replacedFile);
 
                 var response = MapToResponseDto(existingUser);
                 return (true, "Customer documents updated successfully", response);
@@ -748,6 +758,9 @@ namespace ObneVex.Services
                 if (existingUser == null)
                     return (false, "Customer not found", null);
 
+                // Files that a new one replaces are deleted once the record no longer refers to them
+                var replacedFiles = new List<string>();
+
                 // Update Files — multipart IFormFile version
                 if (dto.DoctorRegistrationCertificate != null)
                 {
@@ -760,7 +773,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.DoctorRegistrationCertificatePath))
-                            await _fileService.DeleteFileAsync(existingUser.DoctorRegistrationCertificatePath);
+                            replacedFiles.Add(existingUser.DoctorRegistrationCertificatePath);
                         existingUser.DoctorRegistrationCertificatePath = await _fileService.SaveFileAsync(dto.DoctorRegistrationCertificate);
                     }
                 }
@@ -776,7 +789,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.DrugLicenseFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.DrugLicenseFilePath);
+                            replacedFiles.Add(existingUser.DrugLicenseFilePath);
                         existingUser.DrugLicenseFilePath = await _fileService.SaveFileAsync(dto.DrugLicenseFile);
                     }
                 }
@@ -792,7 +805,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.GstCertificateFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.GstCertificateFilePath);
+                            replacedFiles.Add(existingUser.GstCertificateFilePath);
                         existingUser.GstCertificateFilePath = await _fileService.SaveFileAsync(dto.GstCertificateFile);
                     }
                 }
@@ -808,7 +821,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.SignedAgreementFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.SignedAgreementFilePath);
+                            replacedFiles.Add(existingUser.SignedAgreementFilePath);
                         existingUser.SignedAgreementFilePath = await _fileService.SaveFileAsync(dto.SignedAgreementFile);
                     }
                 }
@@ -824,7 +837,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.CancelledChequeFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.CancelledChequeFilePath);
+                            replacedFiles.Add(existingUser.CancelledChequeFilePath);
                         existingUser.CancelledChequeFilePath = await _fileService.SaveFileAsync(dto.CancelledChequeFile);
                     }
                 }
@@ -841,7 +854,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.RegistrationApplicationFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.RegistrationApplicationFilePath);
+                            replacedFiles.Add(existingUser.RegistrationApplicationFilePath);
                         existingUser.RegistrationApplicationFilePath = await _fileService.SaveFileAsync(dto.RegistrationApplicationFile);
                     }
                 }
@@ -857,7 +870,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.AddressProofFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.AddressProofFilePath);
+                            replacedFiles.Add(existingUser.AddressProofFilePath);
                         existingUser.AddressProofFilePath = await _fileService.SaveFileAsync(dto.AddressProofFile);
                     }
                 }
@@ -873,7 +886,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.DoctorDeclarationFilePath))
-                            await _fileService.DeleteFileAsync(existingUser.DoctorDeclarationFilePath);
+                            replacedFiles.Add(existingUser.DoctorDeclarationFilePath);
                         existingUser.DoctorDeclarationFilePath = await _fileService.SaveFileAsync(dto.DoctorDeclarationFile);
                     }
                 }
@@ -889,7 +902,7 @@ namespace ObneVex.Services
                     else
                     {
                         if (!string.IsNullOrEmpty(existingUser.HospitalRegistrationCertificatePath))
-                            await _fileService.DeleteFileAsync(existingUser.HospitalRegistrationCertificatePath);
+                            replacedFiles.Add(existingUser.HospitalRegistrationCertificatePath);
                         existingUser.HospitalRegistrationCertificatePath = await _fileService.SaveFileAsync(dto.HospitalRegistrationCertificateFile);
                     }
                 }
@@ -898,6 +911,8 @@ namespace ObneVex.Services
 
                 await _customerRepository.UpdateAsync(existingUser);
                 await _customerRepository.SaveChangesAsync();
+                foreach (var replacedFile in replacedFiles)
+                    await _fileService.DeleteFileAsync(replacedFile);
 
                 var response = MapToResponseDto(existingUser);
                 return (true, "Customer documents updated successfully via Form-Data", response);

@@ -4,7 +4,7 @@
  * false when it has no recipient or something throws. Every method follows the same path: check
  * the global switch, work out the recipients from the User objects passed in, resolve a host name,
  * choose a configuration section by that host, build an SmtpClient and a MailMessage from that
- * section, add copies, then send. Copy lists are gathered into case-insensitive sets, so an
+ * section, add any copies, then send. Copy lists are gathered into case-insensitive sets, so an
  * address stored in several fields is copied only once. Each call creates and disposes its own
  * client and shares no state with other calls beyond the injected services. Exceptions are never
  * rethrown: they go to both the ILogger and the error logger and become a false result.
@@ -85,7 +85,7 @@ namespace ObneVex.Services
             // list.
             if (!string.IsNullOrEmpty(cc))
             {
-                var ccAddresses = cc.Split(',', StringSplitOptions.RemoveEmptyEntries);
+                var ccAddresses = cc.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 foreach (var ccAddress in ccAddresses)
                 {
                     var trimmedCc = ccAddress.Trim();
@@ -102,7 +102,7 @@ namespace ObneVex.Services
 
         /// <summary>
         /// Mails a login one-time code to the user's own address, greeting the user by full name.
-        /// It goes to a single recipient plus the configured Cc list. It returns false without
+        /// It goes to that single recipient, with no copies. It returns false without
         /// opening an SMTP connection when the user has no address.
         /// </summary>
         public async Task<bool> SendOtpEmailAsync(User user, string otpCode, string hostName = null)
@@ -214,10 +214,8 @@ namespace ObneVex.Services
                         IsBodyHtml = true
                     };
 
-                    // To is filled before AddConfigCc runs, so a configured copy address equal to
-                    // the user's address is skipped.
+                    // The login code goes to the user alone: no configured copy addresses.
                     mailMessage.To.Add(toEmail);
-                    AddConfigCc(mailMessage, emailSection);
 
                     // Awaited inside the using block so that the client is not disposed while the
                     // send is still running.
@@ -1237,9 +1235,9 @@ namespace ObneVex.Services
                         IsBodyHtml = true
                     };
 
-                    // Entries are split on commas with empty ones removed, then trimmed. Each one
+                    // Entries are split on commas and trimmed, with empty ones removed. Each one
                     // becomes a To address instead of a copy.
-                    var ccAddresses = ccEmails.Split(',', StringSplitOptions.RemoveEmptyEntries);
+                    var ccAddresses = ccEmails.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                     foreach (var ccAddress in ccAddresses)
                     {
                         mailMessage.To.Add(new MailAddress(ccAddress.Trim()));

@@ -905,6 +905,21 @@ namespace ObneVex.Services
                             continue;
                         }
 
+                        // An amount received short of the pending amount is a part payment: it is
+                        // added to the order, which stays pending for the rest
+                        if (decimal.TryParse(columns[2].Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var amountReceived)
+                            && amountReceived < order.PendingAmount)
+                        {
+                            order.PaidAmount += amountReceived;
+                            order.PendingAmount -= amountReceived;
+                            order.PaymentDate = paymentDate ?? DateTime.UtcNow;
+                            order.UpdatedAt = DateTime.UtcNow;
+                            await _orderRepository.UpdateAsync(order);
+                            await _orderRepository.SaveChangesAsync();
+                            processedCount++;
+                            continue;
+                        }
+
                         var result = await _orderRepository.UpdatePaymentStatusAsync(order.OrderId, "Completed", null, paymentDate);
                         if (!result)
                         {
@@ -1411,29 +1426,6 @@ namespace ObneVex.Services
                     return (false, "No items in order");
                 }
 
-                // Upload the new proof file if provided
-                if (request.ProofFile != null && !string.IsNullOrEmpty(request.ProofFile.FileData))
-                {
-                    // Delete old physical file if it exists
-                    if (!string.IsNullOrEmpty(order.ProofFilePath))
-                    {
-                        await _fileService.DeleteFileAsync(order.ProofFilePath);
-                    }
-
-                    // Save the new file physically
-                    var savedProofImgPath = await _fileService.SaveFileAsync(
-                        request.ProofFile.FileData, 
-                        request.ProofFile.FileName ?? $"order_{order.OrderNumber}_proof.pdf", 
-                        request.ProofFile.FileType ?? "application/pdf", 
-                        "");
-                    
-                    order.ProofFilePath = savedProofImgPath;
-                }
-                else
-                {
-                    return (false, "Proof file is required when updating quantities.");
-                }
-
                 decimal newTotalAmount = 0;
                 decimal newDiscountAmount = 0;
 
@@ -1475,6 +1467,25 @@ namespace ObneVex.Services
                     }
                 }
 
+                // Upload the new proof file if provided, once the quantities have passed their checks;
+                // the old one is deleted once the order is saved
+                var oldProofFilePath = order.ProofFilePath;
+                if (request.ProofFile != null && !string.IsNullOrEmpty(request.ProofFile.FileData))
+                {
+                    // Save the new file physically
+                    var savedProofImgPath = await _fileService.SaveFileAsync(
+                        request.ProofFile.FileData, 
+                        request.ProofFile.FileName ?? $"order_{order.OrderNumber}_proof.pdf", 
+                        request.ProofFile.FileType ?? "application/pdf", 
+                        "");
+                    
+                    order.ProofFilePath = savedProofImgPath;
+                }
+                else
+                {
+                    return (false, "Proof file is required when updating quantities.");
+                }
+
                 order.CartDetails = JsonSerializer.Serialize(cartItems);
                 order.TotalAmount = newTotalAmount;
                 order.DiscountAmount = newDiscountAmount;
@@ -1486,6 +1497,12 @@ namespace ObneVex.Services
 
                 await _orderRepository.UpdateAsync(order);
                 await _orderRepository.SaveChangesAsync();
+
+                // Delete old physical file if it exists
+                if (!string.IsNullOrEmpty(oldProofFilePath))
+                {
+                    await _fileService.DeleteFileAsync(oldProofFilePath);
+                }
 
                 return (true, "Order quantities updated successfully");
             }

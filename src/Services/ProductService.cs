@@ -160,10 +160,6 @@ namespace ObneVex.Services
                 {
                     existingProduct.MaxOrderQty = dto.MaxOrderQty.Value;
                 }
-                else if (dto.MaxOrderQty == null)
-                {
-                    existingProduct.MaxOrderQty = null;
-                }
 
                 existingProduct.UpdatedAt = DateTime.UtcNow;
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
 using DorveLia_DataAccess.ErrorLogging;
@@ -294,17 +295,6 @@ namespace ObneVex.Services
             {
                 string? proofFilePath = null;
 
-                // Step 1: Handle proof file upload
-                if (proofFileStream != null && !string.IsNullOrEmpty(proofFileName) && proofFileSize > 0)
-                {
-                    var uploadResult = await UploadProofFileAsync(proofFileStream, proofFileName!, proofFileSize);
-                    if (!uploadResult.Success)
-                    {
-                        return (false, $"File upload failed: {uploadResult.Message}", null);
-                    }
-                    proofFilePath = uploadResult.FilePath;
-                }
-
                 // Step 2: Load customer
                 var customer = await _customerRepository.GetUserByIdAsync(dto.CustomerId);
 
@@ -345,6 +335,12 @@ namespace ObneVex.Services
                         firstProductDivisionCode = product.DivisionCode;
                     }
 
+                    // Prices come from the catalogue, as in the cart, not from the request
+                    item.Price = product.Price;
+                    item.DiscountPercentage = product.DiscountPercentage;
+                    item.DiscountedPrice = product.DiscountedPrice;
+                    item.TotalPrice = (product.DiscountedPrice ?? product.Price) * item.Quantity;
+
                     // Add to total
                     totalAmount += item.TotalPrice;
                     if (item.DiscountPercentage.HasValue)
@@ -371,6 +367,23 @@ namespace ObneVex.Services
                         BatchNo = item.BatchNo,
                         OrderBySelfCnf = item.OrderBySelfCnf
                     });
+                }
+
+                var TM = await _customerRepository.GetUserByIdAsync(customer.CreatedBySalesExecutiveId ?? Guid.Empty);
+                if (TM == null)
+                {
+                    return (false, "Sales Executive not found", null);
+                }
+
+                // Handle proof file upload, once the order has passed every check
+                if (proofFileStream != null && !string.IsNullOrEmpty(proofFileName) && proofFileSize > 0)
+                {
+                    var uploadResult = await UploadProofFileAsync(proofFileStream, proofFileName!, proofFileSize);
+                    if (!uploadResult.Success)
+                    {
+                        return (false, $"File upload failed: {uploadResult.Message}", null);
+                    }
+                    proofFilePath = uploadResult.FilePath;
                 }
 
                 // Step 5: Generate order number based on first product's division
@@ -405,12 +418,6 @@ namespace ObneVex.Services
                 await _orderRepository.AddAsync(order);
                 await _orderRepository.SaveChangesAsync();
 
-
-                var TM = await _customerRepository.GetUserByIdAsync(customer.CreatedBySalesExecutiveId ?? Guid.Empty);
-                if (TM == null)
-                {
-                    return (false, "Sales Executive not found", null);
-                }
                 // Step 7: Prepare response
                 var response = new OrderResponseDto
                 {
@@ -544,7 +551,7 @@ namespace ObneVex.Services
                 decimal pendingPercentage = totalOrders > 0 ? (decimal)pendingOrders / totalOrders * 100 : 0;
 
                 // Calculate current month performance
-                decimal conversionRate = currentMonthOrderCount > 0 ? (decimal)deliveredOrders / totalOrders * 100 : 0;
+                decimal conversionRate = totalOrders > 0 ? (decimal)deliveredOrders / totalOrders * 100 : 0;
                 decimal averageOrderValue = currentMonthOrderCount > 0 ? currentMonthRevenue / currentMonthOrderCount : 0;
 
                 // Calculate order change from last month
@@ -767,6 +774,6 @@ namespace ObneVex.Services
         }
 
         // Verification tokens kept in memory
-        private static readonly Dictionary<Guid, Guid> _verificationTokens = new Dictionary<Guid, Guid>();
+        private static readonly ConcurrentDictionary<Guid, Guid> _verificationTokens = new ConcurrentDictionary<Guid, Guid>();
     }
 }

@@ -39,6 +39,8 @@ public class CatalogueTests
         Assert.Equal("Tablets", updated.Product.Description);
         Assert.Equal(10, updated.Product.MOQ);
         Assert.Equal(128m, updated.Product.DiscountedPrice); // 150 - 22.5 = 127.5, away from zero
+        var repriced = await products.UpdateProductAsync(new UpdateProductDto { ProductId = created.Product.ProductId, Price = 160m });
+        Assert.Equal((160m, 50), (repriced.Product!.Price, repriced.Product.MaxOrderQty)); // what is left out is kept
 
         var all = await products.GetAllProductsAsync();
         Assert.Contains(all.Products!, p => p.ProductId == created.Product.ProductId && p.Name == "Cefix 400");

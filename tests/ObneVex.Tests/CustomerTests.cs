@@ -105,6 +105,9 @@ public class CustomerTests
         Assert.Equal("", Stored(files, customer.DrugLicenseFile)); // the replaced file is gone from FTP
         Assert.Null(updated.Customer.SignedAgreementFile);
         Assert.Equal("", Stored(files, customer.SignedAgreementFile));
+        var unreadable = await customers.UpdateCustomerAsync(new UpdateCustomerDto { UserId = customer.UserId, DrugLicenseFile = new FileUploadDto { FileName = "scan.pdf", FileData = "scan follows" } });
+        Assert.False(unreadable.Success); // a file that cannot be stored leaves the one on record in place
+        Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes("new licence")), Stored(files, updated.Customer.DrugLicenseFile));
 
         Assert.Equal("Email already exists", (await customers.UpdateCustomerAsync(new UpdateCustomerDto { UserId = customer.UserId, Email = other.Email })).Message);
         Assert.False((await customers.UpdateCustomerAsync(new UpdateCustomerDto { UserId = customer.UserId, UserRole = "Admin" })).Success);

@@ -1,3 +1,4 @@
+using System.Net;
 using DorveLia_DataAccess.Data;
 using DorveLia_Models.DTOs;
 using DorveLia_Models.Entities;
@@ -132,7 +133,7 @@ public class PaymentTests
         var (encRequest, accessCode, baseUrl) = await payments.PreparePaymentRequestAsync(doctor.UserId, 1234.5m);
         Assert.Equal((_db.Configuration["CcAvenueSettings:AccessCode"], _db.Configuration["CcAvenueSettings:CheckoutUrl"]), (accessCode, baseUrl));
 
-        var fields = CcAvenueCrypto.Decrypt(encRequest, _workingKey).Split('&').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p[1]);
+        var fields = CcAvenueCrypto.Decrypt(encRequest, _workingKey).Split('&').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => WebUtility.UrlDecode(p[1]));
         var row = scope.Get<ApplicationDbContext>().PaymentTransactions.Single(t => t.UserId == doctor.UserId);
         Assert.Equal(("Pending", 1234.5m, row.CcAvenueOrderId), (row.PaymentStatus, row.Amount, fields["order_id"]));
         Assert.StartsWith($"PAY_{doctor.UserId.ToString()[..8]}_", row.CcAvenueOrderId);
@@ -179,6 +180,12 @@ public class PaymentTests
         // The marketing address is also copied on the customer's added and approved mails.
         var mail = Assert.Single(ServerLogs.Mails($"mkt{tag}@x.example", atLeast: 3), m => m.Addresses("To").Contains($"mkt{tag}@x.example"));
         Assert.Equal("Order Placed - Pending Approval", mail["Subject"]);
+
+        // The same answer delivered again pays nothing that was ordered since.
+        var later = await PlaceCodOrderAsync(scope, doctor, 150m);
+        var again = await payments.ProcessPaymentResponseAsync(GatewayResponse(payOrderId, "Success", 300m, doctor.UserId, tag));
+        Assert.Equal((true, "Payment already processed."), (again.Success, again.Message));
+        Assert.Equal("Pending", Orders(doctor.UserId).Single(o => o.OrderId == later.OrderId).PaymentStatus);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.RegularExpressions;
 using DorveLia_DataAccess.Data;
 using DorveLia_Models.DTOs;
@@ -37,7 +38,7 @@ public class SalesOrderTests
         return executive;
     }
 
-    private static async Task<CustomerResponseDto> CustomerAsync(IServiceScope scope, Guid executiveId, string name, string city = "Pune", string state = "Maharashtra",
+    private static async Task<CustomerResponseDto> CustomerAsync(IServiceScope scope, Guid? executiveId, string name, string city = "Pune", string state = "Maharashtra",
         string role = "Doctor", string type = "Doctor", bool approve = true, DateTime? licence = null, bool agreement = false)
     {
         var customers = scope.Get<ICustomerService>();
@@ -133,6 +134,7 @@ public class SalesOrderTests
         Assert.Equal(("******" + doctor.MobileNumber![^4..], 300), (sent.Response!.MaskedMobileNumber, sent.Response.ExpirySeconds));
         var mail = Assert.Single(ServerLogs.Mails(doctor.Email!), m => m["Subject"].StartsWith("Your Login OTP"));
         Assert.Equal(new[] { doctor.Email }, mail.Addresses("To"));
+        Assert.Empty(mail.Addresses("Cc")); // the login code goes to the doctor alone
         var code = Regex.Match(mail["Body"], @">(\d{6})</span>").Groups[1].Value;
 
         var wrong = await sales.VerifyOrderOtpAsync(new VerifyOrderOtpDto { CustomerId = doctor.UserId, OtpCode = code == "123456" ? "654321" : "123456" });
@@ -177,14 +179,18 @@ public class SalesOrderTests
         var address = await AddressAsync(scope, doctor.UserId);
         var proof = "%PDF-1.4 signed order"u8.ToArray();
 
-        var placed = await scope.Get<ISalesOrderService>().PlaceOrderOnBehalfAsync(executive.UserId, Order(doctor.UserId, product, 3, address), new MemoryStream(proof), "order.PDF", proof.Length);
+        var dto = Order(doctor.UserId, product, 3, address);
+        // The prices the executive's screen showed before the catalogue changed: the order takes the catalogue's.
+        (dto.OrderItems[0].Price, dto.OrderItems[0].DiscountedPrice, dto.OrderItems[0].TotalPrice) = (80m, 72m, 216m);
+
+        var placed = await scope.Get<ISalesOrderService>().PlaceOrderOnBehalfAsync(executive.UserId, dto, new MemoryStream(proof), "order.PDF", proof.Length);
         Assert.True(placed.Success, placed.Message);
         var order = placed.Order!;
         Assert.Matches(@"^CARD-\d{6}$", order.OrderNumber);
         Assert.Equal((270m, 30m, 0m, 270m, "Pending", "Pending", "Pending"),
             (order.TotalAmount, order.DiscountAmount, order.PaidAmount, order.PendingAmount, order.PaymentStatus, order.OrderStatus, order.ApprovalStatus));
         Assert.Equal((doctor.FullName, executive.FullName, address), (order.CustomerName, order.TMName, order.ShippingAddress!.AddressId));
-        Assert.Equal(product.ProductCode, Assert.Single(order.Items).ProductCode);
+        Assert.Equal((product.ProductCode, 100m, 90m), (Assert.Single(order.Items).ProductCode, order.Items[0].Price, order.Items[0].DiscountedPrice));
 
         using var check = _db.NewScope();
         var row = check.Get<ApplicationDbContext>().Orders.Single(o => o.OrderId == order.OrderId);
@@ -201,7 +207,7 @@ public class SalesOrderTests
     }
 
     [Fact]
-    public async Task Order_on_behalf_refuses_a_wrong_or_large_file_an_unknown_product_and_another_customers_address()
+    public async Task Order_on_behalf_refuses_a_wrong_or_large_file_an_unknown_product_another_customers_address_or_a_customer_without_executive()
     {
         var executive = Executive();
         using var scope = _db.NewScope();
@@ -218,10 +224,15 @@ public class SalesOrderTests
             (await sales.PlaceOrderOnBehalfAsync(executive.UserId, dto, new MemoryStream(new byte[8]), "proof.pdf", limit + 1)).Message);
         var unknown = Guid.NewGuid();
         dto.OrderItems[0].ProductId = unknown;
-        Assert.Equal($"Product not found: {unknown}", (await sales.PlaceOrderOnBehalfAsync(executive.UserId, dto, null!, null!, 0)).Message);
+        var proof = Encoding.UTF8.GetBytes("%PDF-1.4 refused " + Tag());
+        Assert.Equal($"Product not found: {unknown}", (await sales.PlaceOrderOnBehalfAsync(executive.UserId, dto, new MemoryStream(proof), "proof.pdf", proof.Length)).Message);
+        Assert.DoesNotContain(Directory.CreateDirectory(_db.Configuration["FileUpload:Path"]!).GetFiles(), f => File.ReadAllBytes(f.FullName).SequenceEqual(proof));
         Assert.Equal("Invalid shipping address",
             (await sales.PlaceOrderOnBehalfAsync(executive.UserId, Order(doctor.UserId, product, 1, await AddressAsync(scope, stranger.UserId)), null!, null!, 0)).Message);
         Assert.Equal(0, OrderCount(doctor.UserId));
+        var walkIn = await CustomerAsync(scope, null, "Dr Walk-in");
+        Assert.Equal("Sales Executive not found", (await sales.PlaceOrderOnBehalfAsync(executive.UserId, Order(walkIn.UserId, product, 1), null!, null!, 0)).Message);
+        Assert.Equal(0, OrderCount(walkIn.UserId));
     }
 
     [Fact]
