@@ -24,8 +24,7 @@ namespace ObneVex.Services
         private readonly ApplicationDbContext _context;
         private readonly IConfiguration _configuration;
         private readonly IHttpContextAccessor _httpContextAccessor;
-        private static readonly HttpClient SharedHttpClient = new HttpClient();
-        private readonly HttpClient _httpClient;
+        private static readonly HttpClient _httpClient = new HttpClient();
 
         private readonly string _merchantId;
         private readonly string _accessCode;
@@ -53,7 +52,6 @@ namespace ObneVex.Services
             _context = context;
             _configuration = configuration;
             _httpContextAccessor = httpContextAccessor;
-            _httpClient = SharedHttpClient;
             _emailService = emailService;
             _productService = productService;
             _orderRepository = orderRepository;
