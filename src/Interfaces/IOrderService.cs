@@ -17,7 +17,7 @@ public interface IOrderService
     Task<(bool Success, string Message)> UpdatePaymentStatusAsync(Guid orderId, string paymentStatus, string? paymentId = null);
     Task<(bool Success, string Message, List<OrderResponseDto>? Orders)> GetAllOrdersExcludingRejectedAsync(
         Guid? salesExecutiveId = null, 
-        DorveLia_Models.DTOs.OrderFilterDto? filter = null);
+        OrderFilterDto? filter = null);
     Task<(bool Success, string Message, PaginatedResultDto<OrderResponseDto>? Orders)> GetPaginatedOrdersAsync(
         Guid? salesExecutiveId = null,
         OrderFilterDto? filter = null);

@@ -143,16 +143,16 @@ namespace ObneVex.Services
             sb.Append($"merchant_id={_merchantId}&");
             sb.Append($"order_id={orderId}&");
             sb.Append($"amount={amount.ToString("F2", CultureInfo.InvariantCulture)}&");
-            sb.Append($"currency=INR&");
+            sb.Append("currency=INR&");
             sb.Append($"redirect_url={_redirectUrl}&");
             sb.Append($"cancel_url={_cancelUrl}&");
-            sb.Append($"language=EN&");
+            sb.Append("language=EN&");
             sb.Append($"billing_name={WebUtility.UrlEncode(user.FullName ?? "Customer")}&");
             sb.Append($"billing_address={WebUtility.UrlEncode(user.BillingStreet ?? "N/A")}&");
             sb.Append($"billing_city={WebUtility.UrlEncode(user.BillingCity ?? "N/A")}&");
             sb.Append($"billing_state={WebUtility.UrlEncode(user.BillingState ?? "N/A")}&");
             sb.Append($"billing_zip={WebUtility.UrlEncode(user.BillingPincode ?? "N/A")}&");
-            sb.Append($"billing_country=India&");
+            sb.Append("billing_country=India&");
             sb.Append($"billing_tel={WebUtility.UrlEncode(user.MobileNumber ?? "0000000000")}&");
             sb.Append($"billing_email={WebUtility.UrlEncode(user.Email ?? "customer@example.com")}&");
             sb.Append($"delivery_name={WebUtility.UrlEncode(user.FullName ?? "Customer")}&");
@@ -160,7 +160,7 @@ namespace ObneVex.Services
             sb.Append($"delivery_city={WebUtility.UrlEncode(user.ShippingCity ?? "N/A")}&");
             sb.Append($"delivery_state={WebUtility.UrlEncode(user.ShippingState ?? "N/A")}&");
             sb.Append($"delivery_zip={WebUtility.UrlEncode(user.ShippingPincode ?? "N/A")}&");
-            sb.Append($"delivery_country=India&");
+            sb.Append("delivery_country=India&");
             sb.Append($"delivery_tel={WebUtility.UrlEncode(user.MobileNumber ?? "0000000000")}&");
             sb.Append($"merchant_param1={userId}");
 
@@ -271,9 +271,7 @@ namespace ObneVex.Services
                             {
                                 try
                                 {
-                                    decimal totalAmount = order.TotalAmount;
-                                    string orderNum = order.OrderNumber;
-                                    await _smsService.SendPaymentReceivedSmsAsync(user.MobileNumber, totalAmount, orderNum);
+                                    await _smsService.SendPaymentReceivedSmsAsync(user.MobileNumber, order.TotalAmount, order.OrderNumber);
                                 }
                                 catch (Exception ex)
                                 {
@@ -338,7 +336,7 @@ namespace ObneVex.Services
 
                                             if (!string.IsNullOrEmpty(order.CartDetails))
                                             {
-                                                var cartItems = System.Text.Json.JsonSerializer.Deserialize<List<OrderItemDto>>(order.CartDetails);
+                                                var cartItems = JsonSerializer.Deserialize<List<OrderItemDto>>(order.CartDetails);
                                                 if (cartItems != null)
                                                 {
                                                     bool isModified = false;
@@ -365,7 +363,7 @@ namespace ObneVex.Services
 
                                                     if (isModified)
                                                     {
-                                                        newCartDetails = System.Text.Json.JsonSerializer.Serialize(cartItems);
+                                                        newCartDetails = JsonSerializer.Serialize(cartItems);
                                                         newTotalAmount = cartItems.Sum(x => x.TotalPrice);
                                                         newDiscountAmount = cartItems.Sum(x => x.DiscountPercentage.HasValue ? (x.Price * x.Quantity) - x.TotalPrice : 0);
                                                     }
@@ -563,7 +561,7 @@ namespace ObneVex.Services
         {
             try
             {
-                string clearRequest = $"merchant_id={_merchantId}&order_id={orderId}&tracking_id={trackingId}&amount={amount.ToString(CultureInfo.InvariantCulture)}&currency=INR&refund_reason={System.Net.WebUtility.UrlEncode(reason)}";
+                string clearRequest = $"merchant_id={_merchantId}&order_id={orderId}&tracking_id={trackingId}&amount={amount.ToString(CultureInfo.InvariantCulture)}&currency=INR&refund_reason={WebUtility.UrlEncode(reason)}";
                 string encRequest = CcAvenueCrypto.Encrypt(clearRequest, _workingKey);
 
                 var postData = new FormUrlEncodedContent(new[]

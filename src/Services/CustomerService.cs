@@ -1143,7 +1143,7 @@ namespace ObneVex.Services
                     foreach (var customer in customers.Where(c => c.PendingPayment > 0))
                     {
                         var checkoutResult = await _paymentService.GetCheckoutUrlAsync(customer.UserId);
-                        customer.CheckoutUrl = checkoutResult.Item3;
+                        customer.CheckoutUrl = checkoutResult.CheckoutUrl;
                     }
                 }
 
@@ -1168,7 +1168,7 @@ namespace ObneVex.Services
                     foreach (var customer in customers.Where(c => c.PendingPayment > 0))
                     {
                         var checkoutResult = await _paymentService.GetCheckoutUrlAsync(customer.UserId);
-                        customer.CheckoutUrl = checkoutResult.Item3;
+                        customer.CheckoutUrl = checkoutResult.CheckoutUrl;
                     }
                 }
 

@@ -73,8 +73,7 @@ namespace ObneVex.Services
         /// </summary>
         private bool IsEmailEnabled()
         {
-            var enableEmail = _configuration.GetValue<bool>("AuthSettings:EnableSmsEmail");
-            return enableEmail;
+            return _configuration.GetValue<bool>("AuthSettings:EnableSmsEmail");
         }
 
         private void AddConfigCc(MailMessage mailMessage, IConfigurationSection configSection)
@@ -936,7 +935,7 @@ namespace ObneVex.Services
             {
                 // No single recipient exists here, so the order number alone identifies the failed
                 // mail. The error-log label names a different method from this one.
-                _logger.LogError(ex, $"Error sending First Order Pending Approval email");
+                _logger.LogError(ex, "Error sending First Order Pending Approval email");
                 await _errorLogger.LogErrorAsync(ex, "EmailService.SendFirstOrderPendingApprovalEmailAsync", $"Order: {order.OrderNumber}");
                 return false;
             }

@@ -178,7 +178,7 @@ namespace ObneVex.Services
                     Items = orderItems,
                     ShippingAddress = new ShippingAddressDto
                     {
-                        AddressId = (Guid?)shippingAddress.AddressId,
+                        AddressId = shippingAddress.AddressId,
                         Street = shippingAddress.Street,
                         City = shippingAddress.City,
                         State = shippingAddress.State,
@@ -463,7 +463,7 @@ namespace ObneVex.Services
                                                             {
                                                                 item.Quantity = productResult.Product.MOQ;
                                                                 var effectivePrice = item.DiscountedPrice > 0 ? item.DiscountedPrice.Value : item.Price;
-                                                                item.TotalPrice = (decimal)item.Quantity * effectivePrice;
+                                                                item.TotalPrice = item.Quantity * effectivePrice;
                                                             }
                                                         }
                                                     }
@@ -754,7 +754,7 @@ namespace ObneVex.Services
                 DeliveryDate = order.DeliveryDate,
                 ShippingAddress = order.ShippingAddress != null ? new ShippingAddressDto
                 {
-                    AddressId = (Guid?)order.ShippingAddress.AddressId,
+                    AddressId = order.ShippingAddress.AddressId,
                     Street = order.ShippingAddress.Street,
                     City = order.ShippingAddress.City,
                     State = order.ShippingAddress.State,
@@ -1013,7 +1013,7 @@ namespace ObneVex.Services
                                             {
                                                 item.Quantity = productResult.Product.MOQ;
                                                 var effectivePrice = item.DiscountedPrice > 0 ? item.DiscountedPrice.Value : item.Price;
-                                                item.TotalPrice = effectivePrice * (decimal)item.Quantity;
+                                                item.TotalPrice = effectivePrice * item.Quantity;
                                             }
                                         }
                                     }
@@ -1457,7 +1457,7 @@ namespace ObneVex.Services
 
                         item.Quantity = updateItem.Quantity;
                         var effectivePrice = item.DiscountedPrice > 0 ? item.DiscountedPrice.Value : item.Price;
-                        item.TotalPrice = (decimal)item.Quantity * effectivePrice;
+                        item.TotalPrice = item.Quantity * effectivePrice;
                     }
 
                     newTotalAmount += item.TotalPrice;

@@ -378,7 +378,7 @@ namespace ObneVex.Services
                 // Handle proof file upload, once the order has passed every check
                 if (proofFileStream != null && !string.IsNullOrEmpty(proofFileName) && proofFileSize > 0)
                 {
-                    var uploadResult = await UploadProofFileAsync(proofFileStream, proofFileName!, proofFileSize);
+                    var uploadResult = await UploadProofFileAsync(proofFileStream, proofFileName, proofFileSize);
                     if (!uploadResult.Success)
                     {
                         return (false, $"File upload failed: {uploadResult.Message}", null);
@@ -507,7 +507,7 @@ namespace ObneVex.Services
 
                 if (Array.IndexOf(allowedExtensions, fileExtension) < 0)
                 {
-                    return (false, $"Invalid file type. Allowed types: PDF, JPG, PNG, DOC, DOCX", null);
+                    return (false, "Invalid file type. Allowed types: PDF, JPG, PNG, DOC, DOCX", null);
                 }
 
                 // Generate unique filename
@@ -522,7 +522,7 @@ namespace ObneVex.Services
 
                 // Return file URL
                 string fileUrl = Path.Combine(_baseUrl, uniqueFileName).Replace("\\", "/");
-                return (true, $"File uploaded successfully", fileUrl);
+                return (true, "File uploaded successfully", fileUrl);
             }
             catch (Exception ex)
             {

@@ -85,7 +85,7 @@ public class PaymentTests
     {
         var configuration = new ConfigurationBuilder().AddConfiguration(_db.Configuration)
             .AddInMemoryCollection(new Dictionary<string, string?> { [key] = value }).Build();
-        return ActivatorUtilities.CreateInstance<CcAvenuePaymentService>(scope.ServiceProvider, (IConfiguration)configuration);
+        return ActivatorUtilities.CreateInstance<CcAvenuePaymentService>(scope.ServiceProvider, configuration);
     }
 
     [Fact]

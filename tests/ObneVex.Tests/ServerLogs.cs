@@ -21,11 +21,10 @@ public static class ServerLogs
     /// </summary>
     public static List<Dictionary<string, string>> Mails(string marker, int atLeast = 1)
     {
-        var mails = Wait(() => Read("smtp.log").Split("---------- MESSAGE FOLLOWS ----------")
+        return Wait(() => Read("smtp.log").Split("---------- MESSAGE FOLLOWS ----------")
             .Where(m => m.Contains(marker) && m.Contains(EndOfMessage))
             .Select(Parse)
             .ToList(), atLeast);
-        return mails;
     }
 
     private const string EndOfMessage = "------------ END MESSAGE ------------";
