@@ -60,7 +60,7 @@ namespace ObneVex.Services
                     return (false, "Article not found", null);
                 }
 
-                var wasPublished = !existingArticle.IsPublished;
+                var wasUnpublished = !existingArticle.IsPublished;
                 var isBeingPublished = dto.IsPublished;
 
                 existingArticle.Title = dto.Title;
@@ -77,7 +77,7 @@ namespace ObneVex.Services
                 existingArticle.IsPublished = dto.IsPublished;
                 
                 // Set PublishedAt only when publishing for the first time
-                if (wasPublished && isBeingPublished && !existingArticle.PublishedAt.HasValue)
+                if (wasUnpublished && isBeingPublished && !existingArticle.PublishedAt.HasValue)
                 {
                     existingArticle.PublishedAt = DateTime.UtcNow;
                 }

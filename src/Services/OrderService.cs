@@ -1248,9 +1248,9 @@ namespace ObneVex.Services
         }
 
         /// <summary>
-        /// Escapes pipe characters in field values for Ref CSV format
+        /// Escapes pipe characters in field values for the pipe-separated order CSV
         /// </summary>
-        private string EscapeRefField(string field)
+        private string EscapeCsvField(string field)
         {
             if (string.IsNullOrEmpty(field))
                 return "";
@@ -1261,7 +1261,7 @@ namespace ObneVex.Services
 
         /// <summary>
         /// Generates Order CSV content from order details
-        /// Format: Header row, then Ref rows (one per item)
+        /// Format: Header row, then one row per item
         /// </summary>
         private async Task<string> GenerateOrderCsvAsync(Order order)
         {
@@ -1357,12 +1357,12 @@ namespace ObneVex.Services
 
                         // Write order item row with escaped values
                         csv.AppendLine($"{order?.OrderNumber}|" +
-                                      $"{EscapeRefField(divisionCode)}|" +
+                                      $"{EscapeCsvField(divisionCode)}|" +
                                       $"{order?.User?.CustomerCode}|" +
                                       $"{order?.User?.UserId}|" +
                                       $"{order?.User?.CfaCode}|" +
                                       $"{productCode}|" +
-                                      $"{EscapeRefField(productName)}|" +
+                                      $"{EscapeCsvField(productName)}|" +
                                       $"{quantity}|" +
                                       $"{price}|" +
                                       $"{batchNo}|" +
