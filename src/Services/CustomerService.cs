@@ -161,7 +161,7 @@ namespace ObneVex.Services
                     IsActive = false, // Inactive until approved
                     CreatedAt = DateTime.UtcNow,
                     IsDeleted = false,
-                    ApprovalStatus = 0,
+                    ApprovalStatus = (int)ApprovalStatusEnum.Pending,
                     LicenseValidDate = dto.LicenseValidDate
                     
                 };
@@ -1081,7 +1081,7 @@ namespace ObneVex.Services
                 DeclarationUnderCompositionScheme = user.DeclarationUnderCompositionScheme,
                 
                 ApprovalStatus = user.ApprovalStatus,
-                ApprovalStatusText = user.ApprovalStatus == 0 ? "Pending" : user.ApprovalStatus == 1 ? "Approved" : "Rejected",
+                ApprovalStatusText = user.ApprovalStatus == (int)ApprovalStatusEnum.Pending ? "Pending" : user.ApprovalStatus == (int)ApprovalStatusEnum.Approved ? "Approved" : "Rejected",
                 ApprovalActionBy = user.ApprovalActionBy,
                 ApprovalActionDate = user.ApprovalActionDate,
                 ApprovalRemarks = user.ApprovalRemarks,

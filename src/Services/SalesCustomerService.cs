@@ -59,7 +59,7 @@ namespace ObneVex.Services
                     IsActive = true,
                     CreatedAt = DateTime.UtcNow,
                     IsDeleted = false,
-                    ApprovalStatus = 1, // Approved
+                    ApprovalStatus = (int)ApprovalStatusEnum.Approved,
                     // No go-to-team request for sales customers
                 };
 

@@ -168,7 +168,7 @@ namespace ObneVex.Services
                     });
                 }
 
-                if (customer.ApprovalStatus != 1) // 1 = Approved
+                if (customer.ApprovalStatus != (int)ApprovalStatusEnum.Approved)
                 {
                     return (false, "Customer is not approved", new SendOrderOtpResponseDto
                     {
@@ -218,7 +218,7 @@ namespace ObneVex.Services
                     Success = true,
                     Message = $"OTP sent successfully to {maskedMobile}",
                     MaskedMobileNumber = maskedMobile,
-                    ExpirySeconds = 300, // 5 minutes
+                    ExpirySeconds = OTP_EXPIRY_MINUTES * 60,
                     ExpiresAt = expiresAt
                 });
             }
@@ -295,7 +295,7 @@ namespace ObneVex.Services
             {
                 string? proofFilePath = null;
 
-                // Step 2: Load customer
+                // Step 1: Load customer
                 var customer = await _customerRepository.GetUserByIdAsync(dto.CustomerId);
 
                 if (customer == null)
@@ -303,7 +303,7 @@ namespace ObneVex.Services
                     return (false, "Customer not found", null);
                 }
 
-                // Step 3: Validate shipping address
+                // Step 2: Validate shipping address
                 ShippingAddress? shippingAddress = null;
                 if (dto.ShippingAddressId.HasValue)
                 {
@@ -315,7 +315,7 @@ namespace ObneVex.Services
                     }
                 }
 
-                // Step 4: Calculate order totals from items
+                // Step 3: Calculate order totals from items
                 decimal totalAmount = 0;
                 decimal discountAmount = 0;
                 var orderItemDetails = new List<OrderItemDto>();
@@ -375,7 +375,7 @@ namespace ObneVex.Services
                     return (false, "Sales Executive not found", null);
                 }
 
-                // Handle proof file upload, once the order has passed every check
+                // Step 4: Handle proof file upload, once the order has passed every check
                 if (proofFileStream != null && !string.IsNullOrEmpty(proofFileName) && proofFileSize > 0)
                 {
                     var uploadResult = await UploadProofFileAsync(proofFileStream, proofFileName, proofFileSize);
