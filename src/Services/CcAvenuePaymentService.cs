@@ -71,7 +71,7 @@ namespace ObneVex.Services
         public async Task<(bool Success, string Message, string? CheckoutUrl)> GetCheckoutUrlAsync(Guid userId)
         {
             var hasPending = await _context.Orders
-                .Where(o => o.UserId == userId && !o.IsDeleted && o.PaymentStatus == "Pending" && o.ApprovalStatus != "Rejected")
+                .Where(o => o.UserId == userId && !o.IsDeleted).Where(OrderRepository.Unpaid)
                 .SumAsync(o => o.PendingAmount) > 0;
 
             if (!hasPending)

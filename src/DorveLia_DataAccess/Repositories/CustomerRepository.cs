@@ -3,12 +3,13 @@ using DorveLia_Models.Common;
 using DorveLia_Models.DTOs;
 using DorveLia_Models.Entities;
 using Microsoft.EntityFrameworkCore;
+using ObneVex.Services;
 
 namespace DorveLia_DataAccess.Repositories;
 
 public class CustomerRepository : ICustomerRepository
 {
-    private const int Pending = 0, Approved = 1, Rejected = 2;
+    private const int Pending = (int)ApprovalStatusEnum.Pending, Approved = (int)ApprovalStatusEnum.Approved, Rejected = (int)ApprovalStatusEnum.Rejected;
     private readonly ApplicationDbContext _context;
 
     public CustomerRepository(ApplicationDbContext context)
